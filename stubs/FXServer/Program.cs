@@ -51,8 +51,7 @@ namespace server
                 }
                 if (p.ParameterType == typeof(Vector3))
                 {
-                    next += 3;
-                    return new Vector3(Number(words[next - 3]), Number(words[next - 2]), Number(words[next - 1]));
+                    return new Vector3(Number(words[next++]), Number(words[next++]), Number(words[next++]));
                 }
                 if (p.ParameterType == typeof(Vehicle))
                 {
