@@ -42,6 +42,12 @@ namespace server
             return JObject.Parse(File.ReadAllText(Path.Combine(folder, file)));
         }
 
+        // alice, saved as an admin with 42
+        private void SaveAdmin()
+        {
+            File.WriteAllText(Path.Combine(folder, "save.json"), "{\"player\":[{\"identifier\":\"alice\",\"admin\":true,\"money\":42}]}");
+        }
+
         [Fact]
         public void GetData_NewPlayerIsSavedWithStartingMoney()
         {
@@ -56,7 +62,7 @@ namespace server
         [Fact]
         public void GetData_ReturningPlayerIsSentSavedValuesAndNotSavedAgain()
         {
-            File.WriteAllText(Path.Combine(folder, "save.json"), "{\"player\":[{\"identifier\":\"alice\",\"admin\":true,\"money\":42}]}");
+            SaveAdmin();
 
             resource.LoadPlayerData(alice);
 
@@ -72,6 +78,7 @@ namespace server
             resource.EditMoney(alice, "250");
             resource.EditMoney(alice, "-100");
             resource.EditMoney(alice, "abc");
+            resource.EditMoney(alice, "NaN");
 
             Assert.Equal(new[] { "alice <- Client:LoadData 5000 False", "alice <- Client:LoadData 5250 False", "alice <- Client:LoadData 5150 False" }, Sent());
             Assert.Equal(5150, (float)Saved("save.json")["player"][0]["money"]);
@@ -85,6 +92,7 @@ namespace server
             resource.AddVehicle(alice, new Vehicle("adder"));
 
             JToken vehicle = Assert.Single(Saved("save.json")["player"][0]["vehicles"]);
+            Assert.Equal("adder", (string)vehicle["vehicle"]["Model"]);
             Assert.Equal(1000, (float)vehicle["EngineHealth"]);
             Assert.Equal(1000, (float)vehicle["BodyHealth"]);
             Assert.Equal(100, (float)vehicle["fuelAmount"]);
@@ -95,7 +103,11 @@ namespace server
         [Fact]
         public void AddShop_RepairshopIsSavedAndSentToAll()
         {
-            resource.AddShop("repairshop", new Vector3(1, 2, 3));
+            SaveAdmin();
+            resource.AddShop(new Player("bob", "license:bob"), "repairshop", new Vector3(1, 2, 3));
+            Assert.False(File.Exists(Path.Combine(folder, "saveShops.json")));
+
+            resource.AddShop(alice, "repairshop", new Vector3(1, 2, 3));
 
             Assert.Equal(new[] { "all <- Client:GetShops repairshop X:1 Y:2 Z:3" }, Sent());
             Assert.Equal("repairshop", (string)Saved("saveShops.json")["shops"][0]["type"]);
@@ -104,14 +116,15 @@ namespace server
         [Fact]
         public void AddShop_CardealerIsSentOnceSpawnWithin100IsSet()
         {
-            resource.AddShop("cardealer", new Vector3(200, 0, 0));
+            SaveAdmin();
+            resource.AddShop(alice, "cardealer", new Vector3(200, 0, 0));
             Assert.Empty(Sent());
 
-            resource.AddShop("spawn", new Vector3(350, 0, 0));
+            resource.AddShop(alice, "spawn", new Vector3(350, 0, 0));
             Assert.Empty(Sent());
             Assert.Equal(0, (float)Saved("saveShops.json")["shops"][0]["spawn"]["X"]);
 
-            resource.AddShop("spawn", new Vector3(250, 0, 0));
+            resource.AddShop(alice, "spawn", new Vector3(250, 0, 0));
             Assert.Equal(new[] { "all <- Client:GetShops cardealer X:200 Y:0 Z:0 X:250 Y:0 Z:0" }, Sent());
             Assert.Equal(250, (float)Saved("saveShops.json")["shops"][0]["spawn"]["X"]);
         }
@@ -119,7 +132,8 @@ namespace server
         [Fact]
         public void AddShop_OtherTypeSavesNothing()
         {
-            resource.AddShop("bank", new Vector3(1, 2, 3));
+            SaveAdmin();
+            resource.AddShop(alice, "bank", new Vector3(1, 2, 3));
 
             Assert.Empty(Sent());
             Assert.False(File.Exists(Path.Combine(folder, "saveShops.json")));
@@ -134,6 +148,24 @@ namespace server
             resource.GetShops(alice, true);
 
             Assert.Equal(new[] { "alice <- Client:GetShops cardealer X:200 Y:0 Z:0 X:250 Y:0 Z:0", "all <- Client:GetShops cardealer X:200 Y:0 Z:0" }, Sent());
+        }
+
+        [Fact]
+        public void SaveFiles_MalformedAreNotOverwritten()
+        {
+            SaveAdmin();
+            string shops = "{\"shops\":[{\"type\":\"cardealer\"},";
+            File.WriteAllText(Path.Combine(folder, "saveShops.json"), shops);
+            resource.AddShop(alice, "repairshop", new Vector3(1, 2, 3));
+            resource.GetShops(alice);
+            Assert.Equal(shops, File.ReadAllText(Path.Combine(folder, "saveShops.json")));
+
+            string players = "{\"player\":[{\"identifier\":\"alice\",\"money\":42},";
+            File.WriteAllText(Path.Combine(folder, "save.json"), players);
+            resource.LoadPlayerData(new Player("bob", "license:bob"));
+            resource.EditMoney(alice, "1");
+            resource.AddVehicle(alice, new Vehicle("adder"));
+            Assert.Equal(players, File.ReadAllText(Path.Combine(folder, "save.json")));
         }
     }
 }

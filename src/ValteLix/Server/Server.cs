@@ -37,18 +37,20 @@ namespace server
                     catch
                     {
                         CitizenFX.Core.Debug.WriteLine("GetSavedData: failed to read file" + file);
+                        return null;
                     }
                 }
                 try
                 {
 
                     data = JsonConvert.DeserializeObject<ShopJson>(jsonFile);
-                    shops = data.shops;
+                    shops = data?.shops ?? shops;
                 }
                 catch(Exception e)
                 {
                     CitizenFX.Core.Debug.WriteLine("LoadData: Can't convert json file to ShopJson.");
                     CitizenFX.Core.Debug.WriteLine(e.ToString());
+                    return null;
                 }
                
                 return shops;
@@ -87,6 +89,7 @@ namespace server
                     catch
                     {
                         CitizenFX.Core.Debug.WriteLine("GetSavedData: failed to read file" + file);
+                        return null;
                     }
                 }
                 CitizenFX.Core.Debug.WriteLine("LoadData: Reading data: " + jsonFile);
@@ -94,12 +97,13 @@ namespace server
                 {
     
                     data = JsonConvert.DeserializeObject<PlayerJson>(jsonFile);
-                    players = data.playerData;
+                    players = data?.playerData ?? players;
                 }
                 catch (Exception e)
                 {
                     CitizenFX.Core.Debug.WriteLine("LoadData: Can't convert json file to playerJson.");
                     CitizenFX.Core.Debug.WriteLine(e.ToString());
+                    return null;
                 }
 
                 return players;
@@ -196,7 +200,7 @@ namespace server
 
             if (players == null)
             {
-                players = new List<PlayerData>();
+                return;
             }
             players.Add(data);
             PlayerJson saveData = new PlayerJson();
@@ -232,6 +236,11 @@ namespace server
             try
             {
                 var value = Convert.ToSingle(amount);
+                if (float.IsNaN(value) || float.IsInfinity(value))
+                {
+                    Debug.WriteLine("EditMoney: amount is no finite number");
+                    return;
+                }
                 List<PlayerData> players = new List<PlayerData>();
                 players = saveload.LoadPlayerData(path, playerFile);
                 foreach (PlayerData data in players)
@@ -260,6 +269,7 @@ namespace server
         public void AddVehicle([FromSource] Player player, Vehicle vehicle)
         {
             OwnedVehicles newVeh = new OwnedVehicles();
+            newVeh.vehicle = vehicle;
             
             newVeh.engineFailure = false;
             newVeh.ignitionFailure = false;
@@ -272,6 +282,10 @@ namespace server
 
             List<PlayerData> players = new List<PlayerData>();
             players = saveload.LoadPlayerData(path, playerFile);
+            if (players == null)
+            {
+                return;
+            }
 
             foreach (PlayerData data in players)
             {
@@ -296,8 +310,13 @@ namespace server
         #endregion
 
         [EventHandler("Server:AddShop")]
-        public void AddShop(string type, Vector3 position)
+        public void AddShop([FromSource] Player player, string type, Vector3 position)
         {
+            if (saveload.LoadPlayerData(path, playerFile)?.Exists(data => data.identifier == GetPlayerIdentifier(player) && data.admin) != true)
+            {
+                Debug.WriteLine("AddShop: player " + player.Name + " is not an admin");
+                return;
+            }
             //Repairshop, Cardealer
             List<string> shoptypes = new List<string>() {"repairshop", "cardealer" };
             List<Shop> shops = new List<Shop>();
@@ -308,6 +327,10 @@ namespace server
             catch
             {
                 Debug.WriteLine("AddShop: " + shopFile + " not found or it was empty");
+            }
+            if (shops == null)
+            {
+                return;
             }
 
             if (shoptypes.Contains(type))
@@ -361,6 +384,10 @@ namespace server
         {
             List<Shop> shops = new List<Shop>();
             shops = saveload.LoadShopData(path, shopFile);
+            if (shops == null)
+            {
+                return;
+            }
             foreach(Shop shop in shops)
             {
                 if (triggerforall)
