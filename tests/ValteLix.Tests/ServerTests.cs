@@ -14,6 +14,7 @@ namespace server
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter output = new StringWriter();
         private readonly Player alice = new Player("alice", "license:alice");
+        private readonly Player bob = new Player("bob", "license:bob");
         private readonly Server resource;
 
         public ServerTests()
@@ -104,7 +105,7 @@ namespace server
         public void AddShop_RepairshopIsSavedAndSentToAll()
         {
             SaveAdmin();
-            resource.AddShop(new Player("bob", "license:bob"), "repairshop", new Vector3(1, 2, 3));
+            resource.AddShop(bob, "repairshop", new Vector3(1, 2, 3));
             Assert.False(File.Exists(Path.Combine(folder, "saveShops.json")));
 
             resource.AddShop(alice, "repairshop", new Vector3(1, 2, 3));
@@ -162,7 +163,7 @@ namespace server
 
             string players = "{\"player\":[{\"identifier\":\"alice\",\"money\":42},";
             File.WriteAllText(Path.Combine(folder, "save.json"), players);
-            resource.LoadPlayerData(new Player("bob", "license:bob"));
+            resource.LoadPlayerData(bob);
             resource.EditMoney(alice, "1");
             resource.AddVehicle(alice, new Vehicle("adder"));
             Assert.Equal(players, File.ReadAllText(Path.Combine(folder, "save.json")));
