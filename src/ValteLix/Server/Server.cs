@@ -153,8 +153,7 @@ namespace server
         [EventHandler("Server:GetData")]
         public void LoadPlayerData([FromSource]Player player)
         {
-            List<PlayerData> players = new List<PlayerData>();
-            players = saveload.LoadPlayerData(path, playerFile);
+            List<PlayerData> players = saveload.LoadPlayerData(path, playerFile);
 
             bool foundPlayer = false;
             try
@@ -195,8 +194,7 @@ namespace server
         {
             //load existing players
 
-            List<PlayerData> players = new List<PlayerData>();
-            players = saveload.LoadPlayerData(path,playerFile);
+            List<PlayerData> players = saveload.LoadPlayerData(path,playerFile);
 
             if (players == null)
             {
@@ -241,8 +239,7 @@ namespace server
                     Debug.WriteLine("EditMoney: amount is no finite number");
                     return;
                 }
-                List<PlayerData> players = new List<PlayerData>();
-                players = saveload.LoadPlayerData(path, playerFile);
+                List<PlayerData> players = saveload.LoadPlayerData(path, playerFile);
                 foreach (PlayerData data in players)
                 {
                     if(data.identifier == GetPlayerIdentifier(player))
@@ -280,8 +277,7 @@ namespace server
             newVeh.OilAmount = 5;
             newVeh.wheelsBroken = null;
 
-            List<PlayerData> players = new List<PlayerData>();
-            players = saveload.LoadPlayerData(path, playerFile);
+            List<PlayerData> players = saveload.LoadPlayerData(path, playerFile);
             if (players == null)
             {
                 return;
@@ -354,8 +350,7 @@ namespace server
             }
             else if(type == "spawn") //add spawn point for vehicles to nearby shop 
             {
-                List<Shop> shopsToUpdate = new List<Shop>();
-                shopsToUpdate = saveload.LoadShopData(path, shopFile);
+                List<Shop> shopsToUpdate = saveload.LoadShopData(path, shopFile);
 
                 List<Shop> shopsWithNewPosition = new List<Shop>();
                 foreach (Shop spawn in shopsToUpdate)
@@ -382,8 +377,7 @@ namespace server
         [EventHandler("Server:GetShops")]
         public void GetShops([FromSource]Player player, bool triggerforall = false)
         {
-            List<Shop> shops = new List<Shop>();
-            shops = saveload.LoadShopData(path, shopFile);
+            List<Shop> shops = saveload.LoadShopData(path, shopFile);
             if (shops == null)
             {
                 return;
