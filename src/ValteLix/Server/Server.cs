@@ -217,14 +217,7 @@ namespace server
                     identifier = i.Split(':')[1]; //license should contain identifier in 'license:charactecters' format
                 }
             });
-            if (identifier == "")
-            {
-                return identifier; //failed to get player
-            }
-            else
-            {
-                return identifier;
-            }
+            return identifier;
         }
 
         [EventHandler("Server:EditMoney")]
