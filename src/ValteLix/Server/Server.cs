@@ -182,12 +182,12 @@ namespace server
 
         public void AddPlayer(Player player)
         {
-            PlayerData play = new PlayerData();
-            play.identifier = GetPlayerIdentifier(player);
-            play.money = startingMoney;
-            play.admin = false;
+            PlayerData newPlayer = new PlayerData();
+            newPlayer.identifier = GetPlayerIdentifier(player);
+            newPlayer.money = startingMoney;
+            newPlayer.admin = false;
             Debug.WriteLine("Creating new data for player " + player.Name);
-            SavePlayerData(play);
+            SavePlayerData(newPlayer);
         }
 
         private void SavePlayerData(PlayerData data)
@@ -346,22 +346,22 @@ namespace server
                 List<Shop> shopsToUpdate = saveload.LoadShopData(path, shopFile);
 
                 List<Shop> shopsWithNewPosition = new List<Shop>();
-                foreach (Shop spawn in shopsToUpdate)
+                foreach (Shop shop in shopsToUpdate)
                 {
-                    if (Vector3.Distance(spawn.position, position) < 100)
+                    if (Vector3.Distance(shop.position, position) < 100)
                     {
-                        spawn.SpawnPosition = position;
-                        shopsWithNewPosition.Add(spawn);
+                        shop.SpawnPosition = position;
+                        shopsWithNewPosition.Add(shop);
                     }
                 }
-                ShopJson shops2 = new ShopJson();
-                shops2.shops = shopsToUpdate;
-                saveload.SaveData(path, shopFile, shops2);
+                ShopJson shopJson = new ShopJson();
+                shopJson.shops = shopsToUpdate;
+                saveload.SaveData(path, shopFile, shopJson);
                 
 
-                foreach (Shop showSpawn in shopsWithNewPosition)
+                foreach (Shop shop in shopsWithNewPosition)
                 {
-                    TriggerClientEvent("Client:GetShops", showSpawn.type, showSpawn.position, showSpawn.SpawnPosition);
+                    TriggerClientEvent("Client:GetShops", shop.type, shop.position, shop.SpawnPosition);
                 }
                 
             }
