@@ -121,7 +121,7 @@ namespace server
             string fullpath = Path.Combine(path, file);
 
             //save file
-            dynamic dataToSave = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.None);
+            string dataToSave = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.None);
             using (FileStream stream = new FileStream(fullpath, FileMode.Create, FileAccess.Write, FileShare.Write))
             {
                 using (StreamWriter writer = new StreamWriter(stream))
